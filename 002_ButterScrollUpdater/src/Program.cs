@@ -94,12 +94,8 @@ internal static class Program
 				FileName = targetExe,
 				UseShellExecute = false
 			};
-			foreach (var a in outgoingArgs)
-			{
-				// ArgumentList passes each argument separately, so values containing spaces need
-				// no manual quoting.
-				psi.ArgumentList.Add(a);
-			}
+			// Each argument is quoted, so values containing spaces stay one argument.
+			psi.Arguments = string.Join(" ", outgoingArgs.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
 			Process.Start(psi);
 		}
 		catch (Exception ex)

@@ -46,6 +46,8 @@ namespace ButterScrollUpdater
             InitializeComponent();
 
             _launchInfo = launchInfo ?? new UpdaterLaunchInfo();
+            if (!string.IsNullOrWhiteSpace(_launchInfo.Title))
+                Text = _launchInfo.Title;
 
             SetStyle(
                 ControlStyles.OptimizedDoubleBuffer |

@@ -105,9 +105,9 @@ namespace ButterScroll
                 ReverseScroll = p.Scroll.Reverse,
                 HorizontalScroll = p.Scroll.Horizontal,
                 EasingName = p.Scroll.EasingName,
-                OtherAppsLinesToScroll = Math.Clamp(p.System.WheelLines, 1, 100),
+                OtherAppsLinesToScroll = Math.Max(1, Math.Min(100, p.System.WheelLines)),
                 ListUsage = included ? "Included" : "Excluded",
-                wheelLines = Math.Clamp(p.OtherAppsLinesToScroll, 1, 100),
+                wheelLines = Math.Max(1, Math.Min(100, p.OtherAppsLinesToScroll)),
                 ExcludedApps = included ? null : (p.ExcludedApps ?? new List<string>()),
                 IncludedApps = included ? (p.IncludedApps ?? new List<string>()) : null
             };

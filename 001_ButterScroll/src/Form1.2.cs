@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Windows.Forms;
-using ButterScroll.Controls;
 using Microsoft.Win32;
 using System.Drawing;
 
@@ -17,6 +16,7 @@ namespace ButterScroll
         public Form1()
         {
             InitializeComponent();
+            ApplyInitialThemeEarly();
 
             Load += async (_, __) =>
             {
@@ -291,83 +291,7 @@ namespace ButterScroll
                 RebuildTrayProfileSelector();
                 RebuildGlobalHotkeys();  // Register any profile hotkeys
 
-                // ------------------------
-                // Initial layout state
-                // ------------------------
-
-                if (checkBoxEnableProfiles.Checked)
-                {
-                     // With profiles on, panelAdvanced2 grows from 40 to 91 pixels, so every panel
-                     // below it and the window height move down by 65: 150 to 215, 566 to 631, 642
-                     // to 707, 755 to 820.
-                     panelAdvanced2.Size = new Size(699, 91);
-                    panelAdvanced3.Location = new Point(10, 215);
-                    panelAdvanced1.Location = new Point(10, 631);
-                    panelBottom.Location = new Point(0, 707);
-                    this.Height = 820;
-                }
-                else
-                {
-                    panelAdvanced2.Size = new Size(699, 40);
-                    panelAdvanced3.Location = new Point(10, 150);
-                    panelAdvanced1.Location = new Point(10, 566);
-                    panelBottom.Location = new Point(0, 642);
-                    this.Height = 755;
-                }
-
-                var isBasicMode =  comboBoxMode.SelectedIndex == 0;
-
-                if (isBasicMode)
-                {
-                    // ----------------------------------
-                    // BASIC MODE LAYOUT (simple)
-                    // ----------------------------------
-
-                    panelAdvanced1.Visible = false;
-                    panelAdvanced2.Visible = false;
-
-                    // Basic mode hides both advanced panels, so panelAdvanced3 moves up to just
-                    // under the header and the window shrinks to 641.
-                    panelAdvanced3.Location = new Point(10, 118);
-                    panelBottom.Location = new Point(0, 529);
-                    this.Height = 641;
-                }
-                else
-                {
-                    // ----------------------------------
-                    // ADVANCED MODE LAYOUT (profile + minor settings)
-                    // ----------------------------------
-
-                    panelAdvanced1.Visible = true;          // profile
-                    panelAdvanced2.Visible = true;          // minor settings
-
-                    panelAdvanced2.Location = new Point(10, 118);
-
-                    panelBottom.Location = new Point(0, 707);
-
-                    if (checkBoxEnableProfiles.Checked)
-                    {
-                        panelAdvanced2.Size = new Size(699, 91);
-                        panelAdvanced3.Location = new Point(10, 215);
-                        panelAdvanced1.Location = new Point(10, 631);
-                        panelBottom.Location = new Point(0, 707);
-                        this.Height = 820;
-                    }
-                    else
-                    {
-                        panelAdvanced2.Size = new Size(699, 40);
-                        panelAdvanced3.Location = new Point(10, 150);
-                        panelAdvanced1.Location = new Point(10, 566);
-                        panelBottom.Location = new Point(0, 642);
-                        this.Height = 755;
-                    }
-                }
-
-                UpdateOtherAppsLinesVisibility();
-                SetOrder();
-                // Runs after the layout is picked so the final height is clamped to the screen
-                // with an 8 pixel margin; it runs again on Shown, DPI change and display change.
-                FitToWorkingArea(8);
+                ApplyModeLayout();
 
                 // Catch monitor add/remove/resolution/scale changes, power and session changes.
                 SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
@@ -375,9 +299,6 @@ namespace ButterScroll
                 SystemEvents.SessionSwitch += OnSessionSwitch;
 
                 Shown += (s, e) => FitToWorkingArea(8);
-
-                // Fires when user moves window between monitors with different DPI.
-                DpiChanged += (s, e) => FitToWorkingArea(8);
 
                 // Enable live reaction ONLY for trackbars
                 foreach (var t in new[] { trackBarSpeed,
@@ -402,6 +323,7 @@ namespace ButterScroll
 
                 // Now that the UI is loaded and stable, enable auto-update.
                 InitAutoUpdateTimer();
+                WatchGeneralConfig();
 
                 // Show requests that arrive before this point are only queued; _uiReady marks that
                 // the window may now be shown.
@@ -416,6 +338,91 @@ namespace ButterScroll
                     BeginInvoke(new Action(() => ShowMainWindowSafely()));
                 }
             };
+        }
+
+        /// <summary>
+        /// Lays out the panels for the mode and profiles boxes; runs at load and again when either
+        /// changes.
+        /// </summary>
+        private void ApplyModeLayout()
+        {
+            // ------------------------
+            // Initial layout state
+            // ------------------------
+
+            if (checkBoxEnableProfiles.Checked)
+            {
+                 // With profiles on, panelAdvanced2 grows from 40 to 91 pixels, so every panel
+                 // below it and the window height move down by 65: 150 to 215, 566 to 631, 642
+                 // to 707, 755 to 820.
+                 panelAdvanced2.Size = new Size(699, 91);
+                panelAdvanced3.Location = new Point(10, 215);
+                panelAdvanced1.Location = new Point(10, 631);
+                panelBottom.Location = new Point(0, 707);
+                this.Height = 820;
+            }
+            else
+            {
+                panelAdvanced2.Size = new Size(699, 40);
+                panelAdvanced3.Location = new Point(10, 150);
+                panelAdvanced1.Location = new Point(10, 566);
+                panelBottom.Location = new Point(0, 642);
+                this.Height = 755;
+            }
+
+            var isBasicMode =  comboBoxMode.SelectedIndex == 0;
+
+            if (isBasicMode)
+            {
+                // ----------------------------------
+                // BASIC MODE LAYOUT (simple)
+                // ----------------------------------
+
+                panelAdvanced1.Visible = false;
+                panelAdvanced2.Visible = false;
+
+                // Basic mode hides both advanced panels, so panelAdvanced3 moves up to just
+                // under the header and the window shrinks to 641.
+                panelAdvanced3.Location = new Point(10, 118);
+                panelBottom.Location = new Point(0, 529);
+                this.Height = 641;
+            }
+            else
+            {
+                // ----------------------------------
+                // ADVANCED MODE LAYOUT (profile + minor settings)
+                // ----------------------------------
+
+                panelAdvanced1.Visible = true;          // profile
+                panelAdvanced2.Visible = true;          // minor settings
+
+                panelAdvanced2.Location = new Point(10, 118);
+
+                panelBottom.Location = new Point(0, 707);
+
+                if (checkBoxEnableProfiles.Checked)
+                {
+                    panelAdvanced2.Size = new Size(699, 91);
+                    panelAdvanced3.Location = new Point(10, 215);
+                    panelAdvanced1.Location = new Point(10, 631);
+                    panelBottom.Location = new Point(0, 707);
+                    this.Height = 820;
+                }
+                else
+                {
+                    panelAdvanced2.Size = new Size(699, 40);
+                    panelAdvanced3.Location = new Point(10, 150);
+                    panelAdvanced1.Location = new Point(10, 566);
+                    panelBottom.Location = new Point(0, 642);
+                    this.Height = 755;
+                }
+            }
+
+            UpdateOtherAppsLinesVisibility();
+            SetOrder();
+            // Runs after the layout is picked so the final height is clamped to the screen
+            // with an 8 pixel margin; it runs again on Shown and display change.
+            FitToWorkingArea(8);
         }
     }
 }

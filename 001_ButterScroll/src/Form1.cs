@@ -409,7 +409,10 @@ namespace ButterScroll
             }
         }
 
-        private async Task TryAutoCheckForUpdatesAsync()
+        /// <summary>
+        /// A manual check skips the timer's gates and tells the result, up to date or the failure.
+        /// </summary>
+        private async Task TryAutoCheckForUpdatesAsync(bool manual = false)
         {
             // Timer ticks keep firing while the HTTP await is pending. This flag stops overlapping
             // checks and overlapping dialogs.
@@ -422,33 +425,33 @@ namespace ButterScroll
 
             try
             {
-                if (_generalCfg == null || !_generalCfg.AutoCheckUpdates)
+                if (_generalCfg == null || (!manual && !_generalCfg.AutoCheckUpdates))
                 {
                     return;
                 }
 
                 DateTime now = DateTime.UtcNow;
 
-                if (_generalCfg.SnoozeUntilUtc.HasValue && now < _generalCfg.SnoozeUntilUtc.Value)
+                if (!manual && _generalCfg.SnoozeUntilUtc.HasValue && now < _generalCfg.SnoozeUntilUtc.Value)
                 {
                     return;
                 }
 
                 // This 24 h throttle is persisted in the config, so restarting the app does not
                 // cause an extra check.
-                if (_generalCfg.LastUpdateCheckUtc.HasValue &&
+                if (!manual && _generalCfg.LastUpdateCheckUtc.HasValue &&
                     now - _generalCfg.LastUpdateCheckUtc.Value < TimeSpan.FromHours(24))
                 {
                     return;
                 }
 
-                if (IsAnyFullscreenAppRunning())
+                if (!manual && IsAnyFullscreenAppRunning())
                 {
                     return;
                 }
 
                 string currentVersion = "1.4.4";
-                string versionUrl = "https://updates.example/btversion.txt";
+                string versionUrl = Environment.GetEnvironmentVariable("BUTTERSCROLL_VERSION_URL") ?? "https://updates.example/btversion.txt";
 
                 using HttpClient client = new HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(6);
@@ -492,9 +495,17 @@ namespace ButterScroll
                         GeneralConfigStore.Save(_generalCfg);
                     }
                 }
+                else if (manual)
+                {
+                    ButterDialog.ShowInfo(this, "ButterScroll " + currentVersion + " is up to date.", "ButterScroll Update", GetDialogTheme());
+                }
             }
-            catch
+            catch (Exception ex)
             {
+                if (manual)
+                {
+                    ButterDialog.ShowError(this, "The update check failed:\n\n" + ex.Message, "ButterScroll Update", GetDialogTheme());
+                }
             }
             finally
             {

@@ -9,5 +9,5 @@ gcc -O2 -Wall -shared -fPIC -o stubs/bin/libuser32.so stubs/user32.c
 dotnet build -nologo -v q tests/ButterScroll.Tests/ButterScroll.Tests.csproj
 # The engine sits beside ButterScroll.exe, wherever it runs.
 for dir in 001_ButterScroll/src/bin/Debug/net48 tests/ButterScroll.Tests/bin/Debug/net48; do
-    cp stubs/bin/ButterScrollEngine.exe "$dir/"
+    cp --remove-destination stubs/bin/ButterScrollEngine.exe "$dir/"
 done

@@ -11,7 +11,6 @@ echo 1.4.5 > stubs/bin/btversion.txt
 cleanup+=($!)
 python3 stubs/license_server.py $((PORT + 1)) &
 cleanup+=($!)
-export LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export BUTTERSCROLL_VERSION_URL=http://127.0.0.1:$PORT/btversion.txt
 export BUTTERSCROLL_LICENSE_URL=http://127.0.0.1:$((PORT + 1))/validate
 mono 001_ButterScroll/src/bin/Debug/net48/ButterScroll.exe "$@"

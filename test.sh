@@ -7,7 +7,7 @@ sandbox=$(mktemp -d)
 trap 'rm -rf "$sandbox"' EXIT
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-HOME=$sandbox XDG_DATA_HOME=$sandbox/data TMPDIR=$sandbox MONO_IOMAP=all \
+HOME=$sandbox XDG_DATA_HOME=$sandbox/data TMPDIR=$sandbox MONO_IOMAP=all LD_LIBRARY_PATH=$PWD/stubs/bin \
     xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/ButterScroll.Tests/bin/Debug/net48/ButterScroll.Tests.dll \
     -parallel none -noshadow | tee "$sandbox/out.txt"
 rc=${PIPESTATUS[0]}

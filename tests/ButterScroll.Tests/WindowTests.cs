@@ -21,6 +21,15 @@ namespace ButterScroll.Tests
             Ui.Pump(200);
         }
 
+        private static Form1 StartAdvancedWithProfiles()
+        {
+            var form = App.Start();
+            form.Get<ComboBox>("comboBoxMode").SelectedIndex = 1;
+            form.Get<CheckBox>("checkBoxEnableProfiles").Checked = true;
+            Click(form, "buttonApply");
+            return form;
+        }
+
         [Fact]
         public void ApplyWritesBothConfigsAndRestartsEngine()
         {
@@ -161,10 +170,7 @@ namespace ButterScroll.Tests
         {
             Ui.Run(() =>
             {
-                var form = App.Start();
-                form.Get<ComboBox>("comboBoxMode").SelectedIndex = 1;
-                form.Get<CheckBox>("checkBoxEnableProfiles").Checked = true;
-                Click(form, "buttonApply");
+                var form = StartAdvancedWithProfiles();
                 Click(form, "buttonAddProfile", "=Game");
 
                 using (var answerer = new Ui.Answerer("=Ctrl+Banana", "OK"))
@@ -194,10 +200,7 @@ namespace ButterScroll.Tests
         {
             Ui.Run(() =>
             {
-                var form = App.Start();
-                form.Get<ComboBox>("comboBoxMode").SelectedIndex = 1;
-                form.Get<CheckBox>("checkBoxEnableProfiles").Checked = true;
-                Click(form, "buttonApply");
+                var form = StartAdvancedWithProfiles();
                 Click(form, "buttonAddProfile", "=Slow");
                 form.Get<TrackBar>("trackBarSpeed").Value = 40;
                 Click(form, "buttonApply");

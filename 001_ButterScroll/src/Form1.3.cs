@@ -33,7 +33,6 @@ namespace ButterScroll
         private AppConfigV3 _cfg;
         private GeneralConfig _generalCfg;
         private AboutForm _chkFrm;
-        private FileSystemWatcher _generalCfgWatcher;
 
         private System.Windows.Forms.Timer _autoRefreshTimer;
         private System.Windows.Forms.Timer _startupEngineCheckTimer;
@@ -246,7 +245,6 @@ namespace ButterScroll
                 _cfg.Profiles.Values.First().IsDefault = true;
 
             _cfg.App.SelectedProfile = _cfg.Profiles.First(kv => kv.Value.IsDefault).Key;
-            PopulateProfileCombo();
         }
 
         private static void SetTrackBar(TrackBar trackBar, int value)
@@ -323,18 +321,32 @@ namespace ButterScroll
         }
 
         /// <summary>
+        /// Restarts the engine on a fresh engine config when the active profile is enabled, else leaves
+        /// it stopped; the tray text, tray item and status label follow.
+        /// </summary>
+        private void RestartEngineForActiveProfile()
+        {
+            bool enabled = ActiveProfile.Scroll.Enabled;
+            SilentStopScrollProcess();
+            if (enabled)
+            {
+                ConfigStore.WriteEngineConfig(ActiveProfile);
+                StartScrollEngine();
+            }
+
+            notifyIconButterScroll.Text = enabled ? "ButterScroll is running" : "ButterScroll is disabled";
+            menuItemStatus.Text = enabled ? "Disable ButterScroll" : "Enable ButterScroll";
+            UpdateEngineStatusLabel();
+        }
+
+        /// <summary>
         /// Puts the current config into effect: saved with its backup, the engine restarted on a fresh
         /// engine config when enabled, then the Windows set-points, startup entry, hotkeys and tray menu.
         /// </summary>
         private void ApplyConfigToSystem()
         {
             ConfigStore.Save(_cfg);
-            SilentStopScrollProcess();
-            if (ActiveProfile.Scroll.Enabled)
-            {
-                ConfigStore.WriteEngineConfig(ActiveProfile);
-                StartScrollEngine();
-            }
+            RestartEngineForActiveProfile();
             ConfigStore.BackupNow();
 
             ApplySetpointsForCurrentProfile();
@@ -342,10 +354,6 @@ namespace ButterScroll
             RebuildGlobalHotkeys();
             RebuildTrayProfileSelector();
             UpdateTrayProfileMenuEnabled();
-
-            notifyIconButterScroll.Text = ActiveProfile.Scroll.Enabled ? "ButterScroll is running" : "ButterScroll is disabled";
-            menuItemStatus.Text = ActiveProfile.Scroll.Enabled ? "Disable ButterScroll" : "Enable ButterScroll";
-            UpdateEngineStatusLabel();
         }
 
         private void ReloadConfig(AppConfigV3 cfg)
@@ -460,7 +468,6 @@ namespace ButterScroll
                 return;
 
             _cfg.App.SelectedProfile = name;
-            PopulateProfileCombo();
             LoadUiFromConfig();
             ApplyConfigToSystem();
             UnmarkPending();
@@ -586,17 +593,17 @@ namespace ButterScroll
         /// </summary>
         private void WatchGeneralConfig()
         {
-            _generalCfgWatcher = new FileSystemWatcher(GeneralConfigStore.GetFolderPath(), Path.GetFileName(GeneralConfigStore.GetFilePath()))
+            var watcher = new FileSystemWatcher(GeneralConfigStore.GetFolderPath(), Path.GetFileName(GeneralConfigStore.GetFilePath()))
             {
                 SynchronizingObject = this,
                 NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName
             };
             FileSystemEventHandler reload = (_, __) => OnGeneralConfigChanged(GeneralConfigStore.LoadOrCreate());
-            _generalCfgWatcher.Changed += reload;
-            _generalCfgWatcher.Created += reload;
-            _generalCfgWatcher.Renamed += (s, e) => reload(s, e);
-            _generalCfgWatcher.EnableRaisingEvents = true;
-            components.Add(_generalCfgWatcher);
+            watcher.Changed += reload;
+            watcher.Created += reload;
+            watcher.Renamed += (s, e) => reload(s, e);
+            watcher.EnableRaisingEvents = true;
+            components.Add(watcher);
         }
 
         // SCROLLING ON/OFF
@@ -610,17 +617,9 @@ namespace ButterScroll
 
             ActiveProfile.Scroll = ActiveProfile.Scroll with { Enabled = checkBoxEnable.Checked };
             ConfigStore.Save(_cfg);
-            SilentStopScrollProcess();
+            RestartEngineForActiveProfile();
             if (checkBoxEnable.Checked)
-            {
-                ConfigStore.WriteEngineConfig(ActiveProfile);
-                StartScrollEngine();
                 ApplySetpointsForCurrentProfile();
-            }
-
-            notifyIconButterScroll.Text = checkBoxEnable.Checked ? "ButterScroll is running" : "ButterScroll is disabled";
-            menuItemStatus.Text = checkBoxEnable.Checked ? "Disable ButterScroll" : "Enable ButterScroll";
-            UpdateEngineStatusLabel();
         }
     }
 }

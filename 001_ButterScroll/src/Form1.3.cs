@@ -255,13 +255,23 @@ namespace ButterScroll
         private void LoadUiFromConfig()
         {
             _loadingUI = true;
-            var p = ActiveProfile;
-            var s = p.Scroll;
-
             comboBoxMode.SelectedIndex = _cfg.App.Mode == "advanced" ? 1 : 0;
             checkBoxEnableProfiles.Checked = _cfg.App.UseProfiles;
             checkBoxAutoStart.Checked = _cfg.App.StartWithWindows?.Enabled == true;
             comboBoxStartupMode.SelectedIndex = string.Equals(_cfg.App.StartWithWindows?.Mode, "Admin", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            LoadProfileToUi();
+        }
+
+        /// <summary>
+        /// Shows the active profile's own settings; the window-wide boxes keep what is on screen,
+        /// applied or not.
+        /// </summary>
+        private void LoadProfileToUi()
+        {
+            _loadingUI = true;
+            var p = ActiveProfile;
+            var s = p.Scroll;
+
             comboBoxProfileName.SelectedItem = ActiveProfileName;
 
             checkBoxEnable.Checked = s.Enabled;

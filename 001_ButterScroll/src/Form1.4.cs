@@ -44,6 +44,9 @@ namespace ButterScroll
                     GetDialogTheme()) != DialogResult.Yes)
                 return;
 
+            // The fresh config takes its baseline and set-points from Windows, so the user's own values
+            // go back first.
+            ApplyGlobalBaseline();
             ConfigStore.DeleteAllConfigFiles();
             ReloadConfig(ConfigStore.LoadOrCreate());
         }
@@ -141,7 +144,7 @@ namespace ButterScroll
                 return;
 
             _cfg.App.SelectedProfile = (string)comboBoxProfileName.SelectedItem;
-            LoadUiFromConfig();
+            LoadProfileToUi();
             MarkPending();
         }
 
@@ -164,15 +167,19 @@ namespace ButterScroll
             return true;
         }
 
-        /// <summary>A changed profile list is saved at once and shown with the given profile selected.</summary>
+        /// <summary>
+        /// A changed profile list is saved at once and shown with the given profile selected; Apply puts
+        /// that profile into effect.
+        /// </summary>
         private void ShowProfileChanges(string selected)
         {
             _cfg.App.SelectedProfile = selected;
             ConfigStore.Save(_cfg);
             PopulateProfileCombo();
-            LoadUiFromConfig();
+            LoadProfileToUi();
             RebuildTrayProfileSelector();
             RebuildGlobalHotkeys();
+            MarkPending();
         }
 
         private void buttonAddProfile_Click(object sender, EventArgs e)

@@ -62,14 +62,20 @@ namespace ButterScroll.Tests
             {
                 var form = App.Start();
                 form.Get<TrackBar>("trackBarSpeed").Value = 300;
+                form.Get<TrackBar>("trackBarLinesToScroll").Value = 8;
+                form.Get<TrackBar>("trackBarMousePointerSpeed").Value = 15;
                 Click(form, "buttonApply");
                 Click(form, "buttonDefaults", "No");
                 Assert.Equal(300, SavedConfig().Profiles["Default"].Scroll.SpeedPx);
+                Assert.Equal((8, 15), (WinSystem.GetWheelScrollLines(), WinSystem.GetMouseSpeed()));
 
                 Click(form, "buttonDefaults", "Yes");
 
                 Assert.Equal(120, form.Get<TrackBar>("trackBarSpeed").Value);
-                Assert.Equal(120, SavedConfig().Profiles["Default"].Scroll.SpeedPx);
+                var fresh = SavedConfig();
+                Assert.Equal(120, fresh.Profiles["Default"].Scroll.SpeedPx);
+                Assert.Equal((3, 10), (WinSystem.GetWheelScrollLines(), WinSystem.GetMouseSpeed()));
+                Assert.Equal((3, 10), (fresh.App.Global.Baseline.WheelLines, fresh.App.Global.Baseline.PointerSpeed));
                 Assert.Contains("\"ScrollSpeed\": 120", EngineConfig());
             });
         }
@@ -141,11 +147,16 @@ namespace ButterScroll.Tests
                 form.Get<CheckBox>("checkBoxEnableProfiles").Checked = true;
                 Assert.True(panel.Visible);
                 Assert.Equal(91, panel.Height);
-                Click(form, "buttonApply");
 
+                // Adding a profile keeps the unapplied Mode, Enable profiles and pending mark; after Apply,
+                // a renamed profile is not yet in effect.
+                var pending = form.Get<Label>("labelPendingApply");
                 Click(form, "buttonAddProfile", "=Work");
+                Assert.Equal((1, true, true, true), (form.Get<ComboBox>("comboBoxMode").SelectedIndex, form.Get<CheckBox>("checkBoxEnableProfiles").Checked, panel.Visible, pending.Visible));
+                Click(form, "buttonApply");
                 Click(form, "buttonAddProfile", "=work", "OK");
                 Click(form, "buttonEditProfile", "=Office");
+                Assert.True(pending.Visible);
                 Click(form, "buttonCloneProfile", "=Office 2");
                 Assert.Equal(new[] { "Default", "Office", "Office 2" }, combo.Items.Cast<string>());
                 Assert.Equal(new[] { "Default", "Office", "Office 2" }, SavedConfig().Profiles.Keys);

@@ -1,7 +1,7 @@
-# Sourced by the start scripts: a temp HOME and data folder, the user32 stand-in, an X display (Xvfb
-# when none is set), and the port of the stand-in server on 127.0.0.1.
+# Sourced by the start scripts: a temp HOME and data folder, the user32 and shell (explorer.exe)
+# stand-ins, an X display (Xvfb when none is set), and the port of the stand-in server on 127.0.0.1.
 export HOME=${SANDBOX:-$(mktemp -d)} XDG_DATA_HOME=${SANDBOX:-$HOME}/data TMPDIR=${SANDBOX:-$HOME} MONO_IOMAP=all
-export LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
+export LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} PATH=$PWD/stubs:$PATH
 PORT=${PORT:-8765}
 cleanup=()
 trap 'kill "${cleanup[@]}" 2>/dev/null' EXIT

@@ -41,6 +41,10 @@ internal static class Program
 			{
 				info.Title = arg.Substring("--title=".Length).Trim('"');
 			}
+			else if (arg.StartsWith("--sha256=", StringComparison.OrdinalIgnoreCase))
+			{
+				info.Sha256 = arg.Substring("--sha256=".Length).Trim('"');
+			}
 			else if (arg.StartsWith("--tempMode=", StringComparison.OrdinalIgnoreCase))
 			{
 				var v = arg.Substring("--tempMode=".Length).Trim('"');

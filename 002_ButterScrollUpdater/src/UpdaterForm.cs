@@ -441,7 +441,15 @@ namespace ButterScrollUpdater
                     Verb = "runas"
                 };
 
-                using (Process process = Process.Start(psi))
+                // The setup stays open, unwritable, from its hash check until it has started, so
+                // what runs is the file that was checked.
+                Process process;
+                using (OpenVerifiedSetup())
+                {
+                    process = Process.Start(psi);
+                }
+
+                using (process)
                 {
                     if (process == null)
                     {
@@ -477,6 +485,17 @@ namespace ButterScrollUpdater
             }
             catch (Exception ex)
             {
+                if (_installCompleted)
+                {
+                    // Only the restart failed: the update is in place, so no manual download is offered.
+                    TryDeleteDownloadedSetup();
+                    UnlockClose();
+                    ShowFailureWithManualFallback(
+                        "The update was installed, but ButterScroll could not be restarted.\n\n" + ex.Message,
+                        allowManualDownload: false);
+                    return;
+                }
+
                 _installCompleted = false;
 
                 labelStatus.Text = "Installation failed.";
@@ -489,6 +508,26 @@ namespace ButterScrollUpdater
                     allowManualDownload: true);
             }
         }
+        /// <summary>
+        /// Opens the downloaded setup for reading, shared for reading only, and returns it open when
+        /// its SHA-256 is the one the updater was given; otherwise it throws, and nothing is run.
+        /// </summary>
+        private FileStream OpenVerifiedSetup()
+        {
+            FileStream stream = new FileStream(_downloadedSetupPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                string hash = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", string.Empty);
+
+                if (string.Equals(hash, _launchInfo.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+                    return stream;
+            }
+
+            stream.Dispose();
+            throw new Exception("The downloaded setup file does not match the expected SHA-256 checksum.");
+        }
+
         private void ShowFailureWithManualFallback(string details, bool allowManualDownload)
         {
             string message = details + Environment.NewLine + Environment.NewLine;

@@ -7,5 +7,6 @@ namespace ButterScrollUpdater
         public string SetupUrl { get; set; } = string.Empty;
         public string Version { get; set; } = string.Empty;
         public string Title { get; set; } = string.Empty;
+        public string Sha256 { get; set; } = string.Empty;
     }
 }

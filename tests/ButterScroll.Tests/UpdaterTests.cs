@@ -1,6 +1,7 @@
 extern alias updater;
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
 using Xunit;
 using UpdaterForm = updater::ButterScrollUpdater.UpdaterForm;
 using UpdaterLaunchInfo = updater::ButterScrollUpdater.UpdaterLaunchInfo;
@@ -21,14 +22,17 @@ namespace ButterScroll.Tests
         public void ArgumentsReachLaunchInfo()
         {
             var info = Parse("--installDir=\"C:\\Apps\\BS\"", "--setupUrl=http://x/s.exe", "--version=1.5.0",
-                "--title=Update now", "--unknown=1", "--tempMode=TRUE");
+                "--title=Update now", "--sha256=AB12", "--unknown=1", "--tempMode=TRUE");
             Assert.Equal("C:\\Apps\\BS", info.InstallDir);
             Assert.Equal("http://x/s.exe", info.SetupUrl);
             Assert.Equal("1.5.0", info.Version);
             Assert.Equal("Update now", info.Title);
+            Assert.Equal("AB12", info.Sha256);
             Assert.True(info.IsTempMode);
             Assert.False(Parse("--tempMode=0").IsTempMode);
         }
+
+        private static string Sha256(byte[] data) => BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "");
 
         /// <summary>Shows the updater window and waits until it closes; returns the dialogs it showed.</summary>
         private static (string dialogs, string status, string title) RunUpdater(UpdaterLaunchInfo info, params string[] answers)
@@ -60,7 +64,8 @@ namespace ButterScroll.Tests
 
             using var server = new Ui.FileServer();
             server.Files["ButterScrollSetup.exe"] = File.ReadAllBytes(Ui.Stub("ButterScrollSetup.exe"));
-            var info = new UpdaterLaunchInfo { IsTempMode = true, InstallDir = dir, SetupUrl = server.Url + "ButterScrollSetup.exe", Version = "1.4.5", Title = "Updating" };
+            var info = new UpdaterLaunchInfo { IsTempMode = true, InstallDir = dir, SetupUrl = server.Url + "ButterScrollSetup.exe", Version = "1.4.5", Title = "Updating",
+                Sha256 = Sha256(server.Files["ButterScrollSetup.exe"]) };
 
             var (dialogs, _, title) = RunUpdater(info);
 
@@ -81,17 +86,24 @@ namespace ButterScroll.Tests
         }
 
         [Theory]
-        [InlineData("missing.exe", "Failed to download update")]
-        [InlineData("notaprogram.exe", "Failed to install update")]
-        public void FailureOffersManualDownload(string file, string message)
+        [InlineData("missing.exe", true, "Failed to download update")]
+        [InlineData("notaprogram.exe", true, "Failed to install update")]
+        // A setup whose SHA-256 is not the one the updater was given is never run.
+        [InlineData("ButterScrollSetup.exe", false, "does not match the expected SHA-256")]
+        public void FailureOffersManualDownload(string file, bool rightHash, string message)
         {
             using var server = new Ui.FileServer();
             server.Files["notaprogram.exe"] = new byte[] { 1, 2, 3 };
-            var info = new UpdaterLaunchInfo { IsTempMode = true, InstallDir = Path.GetTempPath(), SetupUrl = server.Url + file };
+            server.Files["ButterScrollSetup.exe"] = File.ReadAllBytes(Ui.Stub("ButterScrollSetup.exe"));
+            string setupLog = Path.Combine(Path.GetTempPath(), "ButterScrollUpdater", "ButterScrollSetup.exe.log");
+            if (File.Exists(setupLog)) File.Delete(setupLog);
+            var info = new UpdaterLaunchInfo { IsTempMode = true, InstallDir = Path.GetTempPath(), SetupUrl = server.Url + file,
+                Sha256 = rightHash && server.Files.TryGetValue(file, out var body) ? Sha256(body) : Sha256(new byte[0]) };
             var (dialogs, status, _) = RunUpdater(info, "No");
             Assert.Contains(message, dialogs);
             Assert.Contains("open the download link manually", dialogs);
             Assert.EndsWith("failed.", status);
+            Assert.False(File.Exists(setupLog));
         }
     }
 }

@@ -80,8 +80,8 @@ namespace ButterScroll
             Text = title;
             labelMessage.Text = message;
 
-            // SetupButtons decides whether buttonSecondary is visible, and LayoutButtons reads
-            // that visibility, so this order must hold.
+            // SetupButtons decides whether buttonSecondary is visible, and LayoutButtons places the
+            // buttons for that same button set.
             SetupButtons();
             SetupIcon();
             LayoutButtons();
@@ -415,6 +415,9 @@ namespace ButterScroll
             }
 
             pictureIcon.Image = systemIcon.ToBitmap();
+            // The bitmap is this dialog's own copy, so it goes with the dialog.
+            Image iconImage = pictureIcon.Image;
+            Disposed += (_, __) => iconImage.Dispose();
         }
 
         /// <summary>
@@ -426,7 +429,8 @@ namespace ButterScroll
             buttonPrimary.Size = new Size(90, 28);
             buttonSecondary.Size = new Size(90, 28);
 
-            if (buttonSecondary.Visible)
+            // Visible reads false until the dialog is shown, so the button set decides the layout.
+            if (_dialogButtons != ButterDialogButtons.OK)
             {
                 buttonSecondary.Location = new Point(
                     panelBottom.ClientSize.Width - 12 - 90,

@@ -105,9 +105,9 @@ namespace ButterScroll
                 ReverseScroll = p.Scroll.Reverse,
                 HorizontalScroll = p.Scroll.Horizontal,
                 EasingName = p.Scroll.EasingName,
-                OtherAppsLinesToScroll = Math.Max(1, Math.Min(100, p.System.WheelLines)),
+                OtherAppsLinesToScroll = Math.Max(1, Math.Min(100, p.OtherAppsLinesToScroll)),
                 ListUsage = included ? "Included" : "Excluded",
-                wheelLines = Math.Max(1, Math.Min(100, p.OtherAppsLinesToScroll)),
+                wheelLines = Math.Max(1, Math.Min(100, p.System.WheelLines)),
                 ExcludedApps = included ? null : (p.ExcludedApps ?? new List<string>()),
                 IncludedApps = included ? (p.IncludedApps ?? new List<string>()) : null
             };

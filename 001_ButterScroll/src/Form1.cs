@@ -200,6 +200,9 @@ namespace ButterScroll
             }
             catch
             {
+                // A restart that failed gets the same delayed second chance, so the engine is not
+                // left stopped.
+                RunPostAutoRefreshVerification();
             }
             finally
             {

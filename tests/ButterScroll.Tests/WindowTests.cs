@@ -40,6 +40,8 @@ namespace ButterScroll.Tests
                 form.Get<TrackBar>("trackBarSpeed").Value = 250;
                 form.Get<CheckBox>("checkBoxReverseWheel").Checked = true;
                 form.Get<ComboBox>("comboBoxAnimationType").SelectedIndex = 3;
+                form.Get<TrackBar>("trackBarLinesToScroll").Value = 8;
+                form.Get<NumericUpDown>("upDownOtherAppsLtoS").Value = 5;
                 Assert.True(form.Get<Label>("labelPendingApply").Visible);
 
                 Click(form, "buttonApply");
@@ -48,6 +50,8 @@ namespace ButterScroll.Tests
                 Assert.Equal((120, true, "Linear", 300), (scroll.SpeedPx, scroll.Reverse, scroll.EasingName, scroll.DurationMs));
                 Assert.Contains("\"ReverseScroll\": true", EngineConfig());
                 Assert.Contains("\"EasingName\": \"Linear\"", EngineConfig());
+                Assert.Contains("\"OtherAppsLinesToScroll\": 5", EngineConfig());
+                Assert.Contains("\"wheelLines\": 8", EngineConfig());
                 Assert.True(App.EngineRunning);
                 Assert.EndsWith(EngineConfig(), File.ReadAllText(App.EngineLog));
                 Assert.True(File.Exists(ConfigStore.GetAppConfigPath() + ".bak"));

@@ -32,7 +32,7 @@ namespace ButterScroll
 
         private AppConfigV3 _cfg;
         private GeneralConfig _generalCfg;
-        private AboutForm _chkFrm;
+        private AboutForm _aboutForm;
 
         private System.Windows.Forms.Timer _autoRefreshTimer;
         private System.Windows.Forms.Timer _startupEngineCheckTimer;

@@ -314,7 +314,7 @@ namespace ButterScroll
 
         private void buttonAbout_Click(object sender, EventArgs e)
         {
-            _chkFrm.ShowDialog(this);
+            _aboutForm.ShowDialog(this);
         }
 
         private async void buttonUpdateCheck_Click(object sender, EventArgs e)

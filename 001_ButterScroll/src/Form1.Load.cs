@@ -134,8 +134,8 @@ namespace ButterScroll
                 menuItemStatus.Text = ActiveProfile.Scroll.Enabled ? "Disable ButterScroll" : "Enable ButterScroll";
                 UpdateEngineStatusLabel();
 
-                _chkFrm = new AboutForm();
-                _chkFrm.Owner = this;
+                _aboutForm = new AboutForm();
+                _aboutForm.Owner = this;
 
                 // This second pass follows the checkbox, which reflects the loaded config, and
                 // overwrites the text set from the profile a few steps above.

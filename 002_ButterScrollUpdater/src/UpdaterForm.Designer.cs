@@ -100,7 +100,7 @@ namespace ButterScrollUpdater
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "ButterScroll Updater";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.UpdaterForm_Load);
             this.panel1.ResumeLayout(false);
             this.ResumeLayout(false);
         }

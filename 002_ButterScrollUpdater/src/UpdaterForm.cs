@@ -123,7 +123,7 @@ namespace ButterScrollUpdater
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void UpdaterForm_Load(object sender, EventArgs e)
         {
         }
 

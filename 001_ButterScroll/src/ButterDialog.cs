@@ -120,7 +120,7 @@ namespace ButterScroll
                 {
                     // ColorTranslator.ToWin32 packs the colour as a COLORREF (0x00BBGGRR), the
                     // format DWM expects.
-                    int captionColor = ColorTranslator.ToWin32(Color.FromArgb(82, 84, 90));
+                    int captionColor = ColorTranslator.ToWin32(ButterScrollThemeManager.ThemeDarkSurfaceBack);
                     int textColor = ColorTranslator.ToWin32(Color.White);
 
                     DwmSetWindowAttribute(

@@ -90,7 +90,7 @@ namespace ButterScroll
 
                 if (isDark)
                 {
-                    int captionColor = ColorTranslator.ToWin32(Color.FromArgb(82, 84, 90));
+                    int captionColor = ColorTranslator.ToWin32(ButterScrollThemeManager.ThemeDarkSurfaceBack);
                     int textColor = ColorTranslator.ToWin32(Color.White);
 
                     DwmSetWindowAttribute(

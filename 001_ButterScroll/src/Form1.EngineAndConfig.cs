@@ -575,7 +575,7 @@ namespace ButterScroll
 
                 bool isDark = ButterScrollThemeManager.IsDarkThemeActive(_generalCfg?.Theme);
                 int useImmersiveDarkMode = isDark ? 1 : 0;
-                int captionColor = isDark ? ColorTranslator.ToWin32(Color.FromArgb(82, 84, 90)) : unchecked((int)0xFFFFFFFF);
+                int captionColor = isDark ? ColorTranslator.ToWin32(ButterScrollThemeManager.ThemeDarkSurfaceBack) : unchecked((int)0xFFFFFFFF);
                 int textColor = isDark ? ColorTranslator.ToWin32(Color.White) : unchecked((int)0xFFFFFFFF);
 
                 DwmSetWindowAttribute(Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useImmersiveDarkMode, Marshal.SizeOf<int>());

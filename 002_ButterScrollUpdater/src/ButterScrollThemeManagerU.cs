@@ -192,8 +192,8 @@ public static class ButterScrollThemeManagerU
 		{
 			return;
 		}
-		form.BackColor = Color.FromArgb(245, 245, 250);
-		form.ForeColor = Color.FromArgb(30, 30, 30);
+		form.BackColor = ThemeLightFormBack;
+		form.ForeColor = ThemeLightText;
 		foreach (Control c in form.Controls)
 		{
 			ApplyLightThemeToControl(c);

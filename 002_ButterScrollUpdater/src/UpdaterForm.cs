@@ -84,7 +84,7 @@ namespace ButterScrollUpdater
 
                 if (isDark)
                 {
-                    int captionColor = ColorTranslator.ToWin32(Color.FromArgb(82, 84, 90));
+                    int captionColor = ColorTranslator.ToWin32(ButterScrollThemeManagerU.ThemeDarkSurfaceBack);
                     int textColor = ColorTranslator.ToWin32(Color.White);
 
                     DwmSetWindowAttribute(

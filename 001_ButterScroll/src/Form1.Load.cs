@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Drawing;

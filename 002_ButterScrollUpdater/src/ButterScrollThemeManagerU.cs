@@ -38,12 +38,12 @@ public static class ButterScrollThemeManagerU
 	{
 		// Null, blank or unknown values all fall back to "Light"; matching ignores case and
 		// surrounding spaces.
-		return ((theme?.Trim().ToLowerInvariant()) switch
+		return theme?.Trim().ToLowerInvariant() switch
 		{
 			"dark" => "Dark",
 			"system" => "System",
 			_ => "Light",
-		});
+		};
 	}
 
 	public static bool IsDarkThemeActive(string theme)
@@ -97,7 +97,7 @@ public static class ButterScrollThemeManagerU
 	{
 		try
 		{
-			using var key = Microsoft.Win32.Registry.CurrentUser
+			using var key = Registry.CurrentUser
 				.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
 			if (key != null)
 			{

@@ -8,6 +8,6 @@ gcc -O2 -Wall -o stubs/bin/ButterScrollEngine.exe stubs/ButterScrollEngine.c
 gcc -O2 -Wall -shared -fPIC -o stubs/bin/libuser32.so stubs/user32.c
 dotnet build -nologo -v q tests/ButterScroll.Tests/ButterScroll.Tests.csproj
 # The engine sits beside ButterScroll.exe, wherever it runs.
-for dir in 001_ButterScroll/src/bin/Debug/net48 tests/ButterScroll.Tests/bin/Debug/net48; do
+for dir in ButterScroll/bin/Debug/net48 tests/ButterScroll.Tests/bin/Debug/net48; do
     cp --remove-destination stubs/bin/ButterScrollEngine.exe "$dir/"
 done

@@ -8,8 +8,8 @@ source stubs/session.sh
 (cd stubs/bin && exec python3 -m http.server "$PORT" --bind 127.0.0.1) >/dev/null 2>&1 &
 cleanup+=($!)
 sleep 1
-mono 002_ButterScrollUpdater/src/bin/Debug/net48/ButterScrollUpdater.exe \
-    --installDir="$PWD/001_ButterScroll/src/bin/Debug/net48" \
+mono ButterScrollUpdater/bin/Debug/net48/ButterScrollUpdater.exe \
+    --installDir="$PWD/ButterScroll/bin/Debug/net48" \
     --setupUrl="http://127.0.0.1:$PORT/ButterScrollSetup.exe" --sha256="$(sha256sum stubs/bin/ButterScrollSetup.exe | cut -d' ' -f1)" \
     --version=1.4.5 "--title=ButterScroll Updater"
 # The first start only relaunches itself from temp; wait for that copy to close.

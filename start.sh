@@ -13,4 +13,4 @@ python3 stubs/license_server.py $((PORT + 1)) &
 cleanup+=($!)
 export BUTTERSCROLL_VERSION_URL=http://127.0.0.1:$PORT/btversion.txt
 export BUTTERSCROLL_LICENSE_URL=http://127.0.0.1:$((PORT + 1))/validate
-mono 001_ButterScroll/src/bin/Debug/net48/ButterScroll.exe "$@"
+mono ButterScroll/bin/Debug/net48/ButterScroll.exe "$@"
